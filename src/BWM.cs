@@ -89,9 +89,7 @@ namespace Velbevan.Server.MyLibs
             // ID that matches the one used to build the command.
             string deviceId = BitConverter.ToString(datas, 2, 2).Replace("-", "");
             DateTime now_1 = DateTime.Now;
-            // Subtracting eight hours before measuring from 1970 assumes local time is UTC+8, so
-            // the result is a Unix millisecond timestamp only on a host in that zone.
-            TimeSpan span_0 = (now_1.AddHours(-8) - new DateTime(1970, 1, 1, 0, 0, 0, 0));
+            TimeSpan span_0 = (now_1.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, 0));
             ulong colTime_0 = Convert.ToUInt64(span_0.TotalMilliseconds);
             List<ParseDataJson> ret_1 = new List<ParseDataJson>();
             List<ArgValueJson> devIds = new List<ArgValueJson>();

@@ -76,6 +76,7 @@ namespace Velbevan.Server.MyLibs.Tests
 
             Assert.Equal("0012", Assert.Single(data.DEVICEID).VALUE);
             Assert.Equal(new[] { "-12.345", "1.5" }, data.DATAVALUE.ConvertAll(v => v.VALUE));
+            Assert.InRange((long)data.COLTIME - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), -60000, 60000);
         }
 
         [Fact]
