@@ -88,10 +88,9 @@ namespace Velbevan.Server.MyLibs
             // Bytes 2-3 hold the device address; written as four hex digits, they form the device
             // ID that matches the one used to build the command.
             string deviceId = BitConverter.ToString(datas, 2, 2).Replace("-", "");
-            DateTime now_1 = DateTime.Now;
-            TimeSpan span_0 = (now_1.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, 0));
-            ulong colTime_0 = Convert.ToUInt64(span_0.TotalMilliseconds);
-            List<ParseDataJson> ret_1 = new List<ParseDataJson>();
+            TimeSpan span = (DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, 0));
+            ulong colTime = Convert.ToUInt64(span.TotalMilliseconds);
+            List<ParseDataJson> ret = new List<ParseDataJson>();
             List<ArgValueJson> devIds = new List<ArgValueJson>();
             devIds.Add(new ArgValueJson() { ID = 1, VALUE = deviceId });
 
@@ -110,8 +109,8 @@ namespace Velbevan.Server.MyLibs
                 return null;
             }
 
-            ret_1.Add(new ParseDataJson() { DATAID = type, COLTIME = colTime_0, DATAVALUE = parseValue, DEVICEID = devIds });
-            return ret_1;
+            ret.Add(new ParseDataJson() { DATAID = type, COLTIME = colTime, DATAVALUE = parseValue, DEVICEID = devIds });
+            return ret;
         }
 
 
