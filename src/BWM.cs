@@ -2,7 +2,6 @@ using Velbevan.Common.Define;
 using Velbevan.Tools;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 namespace Velbevan.Server.MyLibs
@@ -119,7 +118,7 @@ namespace Velbevan.Server.MyLibs
         /// </summary>
         /// <param name="args">Item,里面有堆采控参数</param>
         /// <returns></returns>
-        public ParseDataJson GetProcessParseDataMethod(Velbevan.Common.Define.GetProcessParseDataMethodArgs args)
+        public ParseDataJson GetProcessParseDataMethod(GetProcessParseDataMethodArgs args)
         {
             return args.parseData;
         }
